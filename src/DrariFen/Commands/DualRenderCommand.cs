@@ -116,6 +116,7 @@ namespace DrariFen.Commands
                             userPrompt: userPrompt,
                             context1: contextA,
                             context2: contextB,
+                            provider: dualDlg.SelectedProvider,
                             onProgress: status => progress.UpdateProgress(currentProgress, status));
 
                         progressTimer.Dispose();

@@ -57,7 +57,7 @@ namespace DrariFen.Services
         }
 
         public static async Task<(byte[] image1, byte[] image2)> RenderDual(string jwt, byte[] image1, byte[] image2,
-            string userPrompt, string? context1, string? context2, Action<string> onProgress)
+            string userPrompt, string? context1, string? context2, string provider, Action<string> onProgress)
         {
             var body = new JObject
             {
@@ -65,7 +65,8 @@ namespace DrariFen.Services
                 ["image2"] = Convert.ToBase64String(image2),
                 ["prompt"] = userPrompt,
                 ["context1"] = context1,
-                ["context2"] = context2
+                ["context2"] = context2,
+                ["provider"] = provider
             };
 
             onProgress("Rendering both views with consistent materials...");
