@@ -18,6 +18,12 @@ namespace DrariFen.Config
         private static readonly object _lock = new object();
         private static JObject? _config;
 
+        /// <summary>
+        /// The DrariFen backend's address: the environment variable DRARIFEN_BACKEND_URL, else the real backend.
+        /// </summary>
+        public static string BackendUrl =>
+            Environment.GetEnvironmentVariable("DRARIFEN_BACKEND_URL") ?? "https://backend.example";
+
         public static string LogPath => Path.Combine(ConfigFolder, "DrariFen.log");
 
         public static string RendersFolder => Path.Combine(

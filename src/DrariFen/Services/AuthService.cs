@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using DrariFen.Config;
 using Newtonsoft.Json.Linq;
 
 namespace DrariFen.Services
@@ -35,7 +36,7 @@ namespace DrariFen.Services
             };
 
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            var response = await _client.PostAsync($"https://backend.example/auth/register", content);
+            var response = await _client.PostAsync($"{ConfigManager.BackendUrl}/auth/register", content);
             var json = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             if (!response.IsSuccessStatusCode)
@@ -56,7 +57,7 @@ namespace DrariFen.Services
             };
 
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            var response = await _client.PostAsync($"https://backend.example/auth/verify", content);
+            var response = await _client.PostAsync($"{ConfigManager.BackendUrl}/auth/verify", content);
             var json = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             if (!response.IsSuccessStatusCode)
@@ -71,7 +72,7 @@ namespace DrariFen.Services
         {
             var body = new JObject { ["email"] = email };
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            var response = await _client.PostAsync($"https://backend.example/auth/resend-verification", content);
+            var response = await _client.PostAsync($"{ConfigManager.BackendUrl}/auth/resend-verification", content);
             if (!response.IsSuccessStatusCode)
             {
                 var json = JObject.Parse(await response.Content.ReadAsStringAsync());
@@ -88,7 +89,7 @@ namespace DrariFen.Services
             };
 
             var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-            var response = await _client.PostAsync($"https://backend.example/auth/login", content);
+            var response = await _client.PostAsync($"{ConfigManager.BackendUrl}/auth/login", content);
             var json = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             if (!response.IsSuccessStatusCode)
@@ -105,7 +106,7 @@ namespace DrariFen.Services
 
         public static async Task<GoogleAuthResult> PollGoogleAuth(string sessionId)
         {
-            var response = await _client.GetAsync($"https://backend.example/auth/google/poll?session={sessionId}");
+            var response = await _client.GetAsync($"{ConfigManager.BackendUrl}/auth/google/poll?session={sessionId}");
             var json = JObject.Parse(await response.Content.ReadAsStringAsync());
 
             bool pending = json["pending"]?.Value<bool>() ?? false;

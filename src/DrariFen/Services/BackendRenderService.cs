@@ -88,7 +88,7 @@ namespace DrariFen.Services
         private static async Task<JObject> Send(HttpMethod method, string path, string? jwt, JObject? body,
             CancellationToken cancellationToken = default)
         {
-            var request = new HttpRequestMessage(method, "https://backend.example" + path);
+            var request = new HttpRequestMessage(method, ConfigManager.BackendUrl + path);
             if (jwt != null)
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
             if (body != null)
