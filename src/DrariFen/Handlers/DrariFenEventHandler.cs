@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
@@ -11,32 +12,26 @@ namespace DrariFen.Handlers
     /// </summary>
     public class DrariFenEventHandler : IExternalEventHandler
     {
-        private readonly object _lock = new object();
-        private Document? _doc;
-        private string? _viewName;
-        private string? _imagePath;
-        private bool _keepPrevious;
-        private string? _message;
+        private Action? _pending;
 
         public void SetData(Document doc, string viewName, string imagePath, bool keepPrevious)
         {
-            lock (_lock)
+            _pending = () =>
             {
-                _doc = doc;
-                _viewName = viewName;
-                _imagePath = imagePath;
-                _keepPrevious = keepPrevious;
-                _message = null;
-            }
+                try
+                {
+                    ImportRender(doc, viewName, imagePath, keepPrevious);
+                }
+                catch (Exception ex)
+                {
+                    TaskDialog.Show("DrariFen", $"Failed to import the render: {ex.Message}\n\nSaved: {imagePath}");
+                }
+            };
         }
 
         public void SetError(string message)
         {
-            lock (_lock)
-            {
-                _doc = null;
-                _message = message;
-            }
+            _pending = () => TaskDialog.Show("DrariFen", message);
         }
 
         public void SetUpdateAvailable(string version, string downloadUrl)
@@ -48,36 +43,7 @@ namespace DrariFen.Handlers
 
         public void Execute(UIApplication app)
         {
-            Document? doc;
-            string? viewName, imagePath, message;
-            bool keepPrevious;
-            lock (_lock)
-            {
-                doc = _doc;
-                viewName = _viewName;
-                imagePath = _imagePath;
-                keepPrevious = _keepPrevious;
-                message = _message;
-                _doc = null;
-                _message = null;
-            }
-
-            if (message != null)
-            {
-                TaskDialog.Show("DrariFen", message);
-                return;
-            }
-
-            if (doc == null) return;
-
-            try
-            {
-                ImportRender(doc, viewName!, imagePath!, keepPrevious);
-            }
-            catch (Exception ex)
-            {
-                TaskDialog.Show("DrariFen", $"Failed to import the render: {ex.Message}\n\nSaved: {imagePath}");
-            }
+            Interlocked.Exchange(ref _pending, null)?.Invoke();
         }
 
         private static void ImportRender(Document doc, string viewName, string imagePath, bool keepPrevious)
