@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
             if (!IsModifiable)
                 throw new InvalidOperationException("Modifying the document is forbidden outside of a transaction.");
             element.Id = new ElementId(_nextId++);
-            element.Document = this;
             _elements.Add(element);
             return element;
         }

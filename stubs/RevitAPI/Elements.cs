@@ -44,9 +44,8 @@ namespace Autodesk.Revit.DB
 
     public class Element
     {
-        public Document Document { get; internal set; }
         public ElementId Id { get; internal set; }
-        public virtual string Name { get; set; }
+        public string Name { get; set; }
         public Category Category { get; set; }
 
         /// <summary>The view that owns a view-specific element; invalid for model elements.</summary>
