@@ -118,13 +118,11 @@ namespace DrariFen.Tests
 
             // Rework: the image of the active "AI Render - Front" view goes back with a new prompt
             View renderView = _model.Doc.ActiveView;
-            var image = new FilteredElementCollector(_model.Doc, renderView.Id).OfCategory(BuiltInCategory.OST_RasterImages).ToElements().Single();
-            string source = ((ImageType)_model.Doc.GetElement(image.GetTypeId())).Path;
+            string source = _model.ImagePaths(renderView).Single();
             byte[] rework = await BackendRenderService.RenderImage(jwt, File.ReadAllBytes(source), "more trees", null, "nanobanana");
             Import(renderView.Name.Replace("AI Render - ", ""), rework);
 
-            var images = new FilteredElementCollector(_model.Doc, renderView.Id).OfCategory(BuiltInCategory.OST_RasterImages).ToElements();
-            Assert.Equal(rework, File.ReadAllBytes(((ImageType)_model.Doc.GetElement(images.Single().GetTypeId())).Path));
+            Assert.Equal(rework, File.ReadAllBytes(_model.ImagePaths(renderView).Single()));
             Assert.Equal(BackendServer.StartingCredits - 2, await BackendRenderService.GetCredits(jwt));
             Assert.Equal(BackendServer.StartingCredits - 2, ConfigManager.GetCachedCredits());
         }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Autodesk.Revit.DB;
 using Xunit;
 
@@ -32,5 +33,10 @@ namespace DrariFen.Tests
                 t.Commit();
             }
         }
+
+        /// <summary>The files of the images placed in a view, as ReworkCommand reads them.</summary>
+        public string[] ImagePaths(View view) =>
+            new FilteredElementCollector(Doc, view.Id).OfCategory(BuiltInCategory.OST_RasterImages).ToElements()
+                .Select(i => ((ImageType)Doc.GetElement(i.GetTypeId())).Path).ToArray();
     }
 }

@@ -40,10 +40,6 @@ namespace DrariFen.Tests
         private static ViewDrafting RenderView(Document doc, string name) =>
             new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>().Single(v => v.Name == name);
 
-        private static ImageType[] Images(Document doc, View view) =>
-            new FilteredElementCollector(doc, view.Id).OfCategory(BuiltInCategory.OST_RasterImages).ToElements()
-                .Select(i => (ImageType)doc.GetElement(i.GetTypeId())).ToArray();
-
         [Fact]
         public void Handler_ImportsIntoTheAiRenderView_ReplacingOrKeepingThePrevious()
         {
@@ -57,15 +53,15 @@ namespace DrariFen.Tests
             revitEvent.Raise();
             var view = RenderView(_model.Doc, "AI Render - Front");
             Assert.Same(view, _model.Doc.ActiveView);
-            Assert.Equal(new[] { first }, Images(_model.Doc, view).Select(i => i.Path));
+            Assert.Equal(new[] { first }, _model.ImagePaths(view));
 
             handler.SetData(_model.Doc, "Front", second, false);
             revitEvent.Raise();
-            Assert.Equal(new[] { second }, Images(_model.Doc, RenderView(_model.Doc, "AI Render - Front")).Select(i => i.Path));
+            Assert.Equal(new[] { second }, _model.ImagePaths(RenderView(_model.Doc, "AI Render - Front")));
 
             handler.SetData(_model.Doc, "Front", third, true);
             revitEvent.Raise();
-            Assert.Equal(new[] { second, third }, Images(_model.Doc, RenderView(_model.Doc, "AI Render - Front")).Select(i => i.Path));
+            Assert.Equal(new[] { second, third }, _model.ImagePaths(RenderView(_model.Doc, "AI Render - Front")));
         }
 
         [Fact]
