@@ -138,7 +138,7 @@ namespace DrariFen.Commands
                         await Task.Delay(800);
                         progress.CloseWindow();
                     }
-                    catch (System.OperationCanceledException)
+                    catch (System.OperationCanceledException) when (progress.IsCancelled)
                     {
                         Log("Render cancelled by user");
                         progress.CloseWindow();
