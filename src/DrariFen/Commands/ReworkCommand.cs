@@ -155,7 +155,7 @@ namespace DrariFen.Commands
                 Log($"Rework prompt: {userPrompt}, Provider: {provider}");
 
                 string viewName = view.Name;
-                string viewName2 = viewName.Replace("AI Render - ", "");
+                string sourceViewName = viewName.Replace("AI Render - ", "");
 
                 var progress = new ProgressWindow();
                 progress.Show();
@@ -190,7 +190,7 @@ namespace DrariFen.Commands
                         string folder = Path.Combine(ConfigManager.RendersFolder, DateTime.Now.ToString("yyyy-MM-dd"));
                         Directory.CreateDirectory(folder);
 
-                        string safe = string.Join("_", viewName2.Split(Path.GetInvalidFileNameChars()));
+                        string safe = string.Join("_", sourceViewName.Split(Path.GetInvalidFileNameChars()));
                         string fileName = safe + "_rework_001.png";
                         int n = 1;
                         while (System.IO.File.Exists(Path.Combine(folder, fileName)))
@@ -203,7 +203,7 @@ namespace DrariFen.Commands
                         System.IO.File.WriteAllBytes(fullPath, renderedImage);
 
                         progress.UpdateProgress(95, "Importing into Revit...");
-                        App.EventHandler.SetData(doc, viewName2, fullPath, keepPrevious);
+                        App.EventHandler.SetData(doc, sourceViewName, fullPath, keepPrevious);
                         App.DrariFenEvent.Raise();
 
                         progress.Complete();
