@@ -63,8 +63,8 @@ namespace DrariFen.UI
             {
                 if (isRegister)
                 {
-                    var (success, message, _) = await AuthService.Register(email, password);
-                    if (success)
+                    var (requiresVerification, _, _) = await AuthService.Register(email, password);
+                    if (requiresVerification)
                     {
                         _pendingVerificationEmail = email;
                         SwitchToVerificationMode();
